@@ -71,6 +71,8 @@ namespace Jalnovik.EDS.ValtaNix
                 return null;
             }
 
+            OnTotalFiles(drawingNos.Count);
+
             string tempDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "workspace");
             if (!Directory.Exists(tempDirectory))
             {

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Jalnovik.EDS.ValtaNix.Example;
+using Xunit;
+
+namespace Jalnovik.EDS.ValtaNix.Tests
+{
+    /// <summary>
+    /// Each job run on the sample workbooks, joined as the example program joins the library.
+    /// </summary>
+    public class JobTests
+    {
+        private static readonly string[] Inputs = { "Width=1200", "Height=900", "Plates=3", "Material=Stainless" };
+
+        private static string Values(IEnumerable<CustomKeyValue> pairs)
+        {
+            return string.Join(", ", pairs.Select(o => o.Name + "=" + o.Value));
+        }
+
+        private static string Values(IEnumerable<KeyValuePair<string, object>> pairs)
+        {
+            return string.Join(", ", pairs.Select(o => o.Key + "=" + o.Value));
+        }
+
+        [Fact]
+        public void RunComputesEachDrawingAndGoesOnPastOneWithoutWorkbook()
+        {
+            var valtaNix = Program.Create(TestFiles.SampleFolder(), Inputs);
+            var totals = new List<int>();
+            var completed = new List<string>();
+            valtaNix.TotalFiles += (sender, count) => totals.Add(count);
+            valtaNix.CompleteRunFile += (sender, bom, index) => completed.Add(bom.DrawingNo ?? bom.PartNo);
+
+            var boms = valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" }, { Guid.NewGuid(), "NOPE" } });
+
+            Assert.Equal(new[] { 2 }, totals);
+            Assert.Equal(new[] { "DRW-100", "DRW-200" }, completed);
+            Assert.Equal(new[] { "DRW-100", "NOPE" }, boms.Select(o => o.PartNo));
+            var root = boms[0];
+            Assert.Equal("Pump base frame", root.Desc);
+            Assert.True(root.LimitCheck);
+            Assert.Equal("Width=1200, Height=900, Plates=3, Material=Stainless", Values(root.InputParameter));
+            Assert.Equal("Area=1080000, Perimeter=4200, PlateWeight=85.64, Summary=Stainless 1200x900", Values(root.InternalParameter));
+            Assert.Empty(root.ErrLog);
+            Assert.Equal(new[] { "P-101", "A-200", "P-102" }, root.Children.Select(o => o.PartNo));
+            Assert.Equal(3, root.Children[0].Qty);
+
+            var child = root.Children[1];
+            Assert.Equal("BracketLength=600, Gussets=6", Values(child.InternalParameter));
+            Assert.Equal(new[] { "B-201", "B-204" }, child.Children.Select(o => o.PartNo));
+            Assert.Equal(new[] { "B-202", "B-203" }, child.Children[0].Children.Select(o => o.PartNo));
+            Assert.Equal(6, child.Children[0].Children[1].Qty);
+
+            Assert.Contains(boms[1].ErrLog, o => o.Contains("File NOPE not exists"));
+        }
+
+        [Fact]
+        public void RunReturnsNullForNoDrawingsOrNoFolder()
+        {
+            var valtaNix = Program.Create(TestFiles.SampleFolder(), Inputs);
+            Assert.Null(valtaNix.Run(new Dictionary<Guid, string>()));
+            valtaNix.ExcelPath = Path.Combine(valtaNix.ExcelPath, "missing");
+            Assert.Null(valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" } }));
+        }
+
+        [Fact]
+        public void OneDrawingIsComputedFromItsInputs()
+        {
+            var folder = TestFiles.SampleFolder();
+            var valtaNix = Program.Create(folder, new[] { "Width=1600", "Plates=1" });
+
+            var bom = valtaNix.GetBomInfoFromTelmerioTable("DRW-200", "A-200", folder);
+
+            Assert.Equal("Motor bracket assembly", bom.Desc);
+            Assert.False(bom.LimitCheck);
+            Assert.Equal("BracketLength=800, Gussets=2", Values(bom.InternalParameter));
+            Assert.Equal(new[] { "B-201", "B-202", "B-203", "B-204" }, bom.GetAllChildren().Select(o => o.PartNo));
+            Assert.Empty(bom.ErrLog);
+        }
+
+        [Fact]
+        public void CadCommandsComeFromTheNamedRangesAndThePartColumns()
+        {
+            var valtaNix = Program.Create(TestFiles.SampleFolder(), Inputs);
+
+            var root = valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" } })[0];
+
+            var cad = Assert.Single(root.CadCommandsList);
+            Assert.Equal("BASE-FRAME", cad.ModelName);
+            Assert.Equal("Large", cad.ReferenceConfig);
+            Assert.True(cad.RelevanceModel && cad.EngineeringDrawing && !cad.ExpandedDrawing);
+            Assert.Equal("Width=1200, Height=900, Material=Stainless", Values(cad.CADPropertyDataList));
+            Assert.Equal("FrameLength=1300, FrameWidth=1000", Values(cad.CADDimensionsList));
+            Assert.Equal("LiftingLugs=YES", Values(cad.CADFeatureDataList));
+            Assert.Equal("Cover=NO, POS1=12, POS2=21, POS3=21", Values(cad.CADChildStatusDataList));
+
+            var part = Assert.Single(root.Children[0].CadCommandsList);
+            Assert.Equal("PLT-101", part.ModelName);
+            Assert.Equal("SS", part.ReferenceConfig);
+            Assert.True(part.RelevanceModel && part.EngineeringDrawing && !part.ExpandedDrawing);
+            Assert.Equal("Material=Stainless, Finish=Painted", Values(part.CADPropertyDataList));
+            Assert.Equal("W=1200, H=900", Values(part.CADDimensionsList));
+            Assert.Equal("DrainHoles=YES", Values(part.CADFeatureDataList));
+            Assert.Equal("Stiffener=YES", Values(part.CADChildStatusDataList));
+        }
+
+        [Fact]
+        public void ConvertToPdfWritesAPdfBesideEachWorkbook()
+        {
+            var folder = TestFiles.SampleFolder();
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a workbook");
+            var converter = new ExcelConverter();
+
+            var pdfs = converter.ConvertToPdf(new[] { "DRW-100.xlsx", "DRW-200.xlsx", "notes.txt" }, folder);
+
+            Assert.Equal("DRW-100.pdf", pdfs["DRW-100.xlsx"]);
+            Assert.Equal("DRW-200.pdf", pdfs["DRW-200.xlsx"]);
+            Assert.Null(pdfs[Path.Combine(folder, "notes.txt")]);
+            var text = File.ReadAllText(Path.Combine(folder, "DRW-100.pdf"));
+            Assert.StartsWith("%PDF-", text);
+            Assert.Contains("(Description   Pump base frame)", text);
+            Assert.True(File.Exists(Path.Combine(folder, "DRW-200.pdf")));
+            Assert.Null(converter.ConvertToPdf(new string[0], folder));
+        }
+    }
+}
