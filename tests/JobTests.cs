@@ -24,6 +24,12 @@ namespace Jalnovik.EDS.ValtaNix.Tests
             return string.Join(", ", pairs.Select(o => o.Key + "=" + o.Value));
         }
 
+        private static string Commands(CustomCADCommands cad)
+        {
+            return string.Join(" | ", cad.ModelName, cad.ReferenceConfig, cad.RelevanceModel, cad.EngineeringDrawing, cad.ExpandedDrawing,
+                Values(cad.CADPropertyDataList), Values(cad.CADDimensionsList), Values(cad.CADFeatureDataList), Values(cad.CADChildStatusDataList));
+        }
+
         [Fact]
         public void RunComputesEachDrawingAndGoesOnPastOneWithoutWorkbook()
         {
@@ -87,23 +93,12 @@ namespace Jalnovik.EDS.ValtaNix.Tests
 
             var root = valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" } })[0];
 
-            var cad = Assert.Single(root.CadCommandsList);
-            Assert.Equal("BASE-FRAME", cad.ModelName);
-            Assert.Equal("Large", cad.ReferenceConfig);
-            Assert.True(cad.RelevanceModel && cad.EngineeringDrawing && !cad.ExpandedDrawing);
-            Assert.Equal("Width=1200, Height=900, Material=Stainless", Values(cad.CADPropertyDataList));
-            Assert.Equal("FrameLength=1300, FrameWidth=1000", Values(cad.CADDimensionsList));
-            Assert.Equal("LiftingLugs=YES", Values(cad.CADFeatureDataList));
-            Assert.Equal("Cover=NO, POS1=12, POS2=21, POS3=21", Values(cad.CADChildStatusDataList));
-
-            var part = Assert.Single(root.Children[0].CadCommandsList);
-            Assert.Equal("PLT-101", part.ModelName);
-            Assert.Equal("SS", part.ReferenceConfig);
-            Assert.True(part.RelevanceModel && part.EngineeringDrawing && !part.ExpandedDrawing);
-            Assert.Equal("Material=Stainless, Finish=Painted", Values(part.CADPropertyDataList));
-            Assert.Equal("W=1200, H=900", Values(part.CADDimensionsList));
-            Assert.Equal("DrainHoles=YES", Values(part.CADFeatureDataList));
-            Assert.Equal("Stiffener=YES", Values(part.CADChildStatusDataList));
+            Assert.Equal("BASE-FRAME | Large | True | True | False | Width=1200, Height=900, Material=Stainless"
+                + " | FrameLength=1300, FrameWidth=1000 | LiftingLugs=YES | Cover=NO, POS1=12, POS2=21, POS3=21",
+                Commands(Assert.Single(root.CadCommandsList)));
+            Assert.Equal("PLT-101 | SS | True | True | False | Material=Stainless, Finish=Painted | W=1200, H=900"
+                + " | DrainHoles=YES | Stiffener=YES",
+                Commands(Assert.Single(root.Children[0].CadCommandsList)));
         }
 
         [Fact]
