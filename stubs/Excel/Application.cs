@@ -50,7 +50,10 @@ namespace Microsoft.Office.Interop.Excel
             }
             try
             {
+                // Waiting for the end, as Excel's process is gone once Quit has returned, so the
+                // library never finds it still running and kills it a second time.
                 process.Kill();
+                process.WaitForExit();
             }
             catch (System.InvalidOperationException)
             {
