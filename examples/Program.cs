@@ -145,12 +145,15 @@ namespace Jalnovik.EDS.ValtaNix.Example
             }
         }
 
-        private static string Pairs(IEnumerable<CustomKeyValue> pairs)
+        /// <summary>
+        /// The pairs as "NAME=VALUE, ...".
+        /// </summary>
+        public static string Pairs(IEnumerable<CustomKeyValue> pairs)
         {
             return pairs == null ? "" : string.Join(", ", pairs.Select(o => o.Name + "=" + o.Value));
         }
 
-        private static string Pairs(IEnumerable<KeyValuePair<string, object>> pairs)
+        public static string Pairs(IEnumerable<KeyValuePair<string, object>> pairs)
         {
             return string.Join(", ", pairs.Select(o => o.Key + "=" + o.Value));
         }

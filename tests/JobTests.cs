@@ -14,20 +14,10 @@ namespace Jalnovik.EDS.ValtaNix.Tests
     {
         private static readonly string[] Inputs = { "Width=1200", "Height=900", "Plates=3", "Material=Stainless" };
 
-        private static string Values(IEnumerable<CustomKeyValue> pairs)
-        {
-            return string.Join(", ", pairs.Select(o => o.Name + "=" + o.Value));
-        }
-
-        private static string Values(IEnumerable<KeyValuePair<string, object>> pairs)
-        {
-            return string.Join(", ", pairs.Select(o => o.Key + "=" + o.Value));
-        }
-
         private static string Commands(CustomCADCommands cad)
         {
             return string.Join(" | ", cad.ModelName, cad.ReferenceConfig, cad.RelevanceModel, cad.EngineeringDrawing, cad.ExpandedDrawing,
-                Values(cad.CADPropertyDataList), Values(cad.CADDimensionsList), Values(cad.CADFeatureDataList), Values(cad.CADChildStatusDataList));
+                Program.Pairs(cad.CADPropertyDataList), Program.Pairs(cad.CADDimensionsList), Program.Pairs(cad.CADFeatureDataList), Program.Pairs(cad.CADChildStatusDataList));
         }
 
         [Fact]
@@ -47,14 +37,14 @@ namespace Jalnovik.EDS.ValtaNix.Tests
             var root = boms[0];
             Assert.Equal("Pump base frame", root.Desc);
             Assert.True(root.LimitCheck);
-            Assert.Equal("Width=1200, Height=900, Plates=3, Material=Stainless", Values(root.InputParameter));
-            Assert.Equal("Area=1080000, Perimeter=4200, PlateWeight=85.64, Summary=Stainless 1200x900", Values(root.InternalParameter));
+            Assert.Equal("Width=1200, Height=900, Plates=3, Material=Stainless", Program.Pairs(root.InputParameter));
+            Assert.Equal("Area=1080000, Perimeter=4200, PlateWeight=85.64, Summary=Stainless 1200x900", Program.Pairs(root.InternalParameter));
             Assert.Empty(root.ErrLog);
             Assert.Equal(new[] { "P-101", "A-200", "P-102" }, root.Children.Select(o => o.PartNo));
             Assert.Equal(3, root.Children[0].Qty);
 
             var child = root.Children[1];
-            Assert.Equal("BracketLength=600, Gussets=6", Values(child.InternalParameter));
+            Assert.Equal("BracketLength=600, Gussets=6", Program.Pairs(child.InternalParameter));
             Assert.Equal(new[] { "B-201", "B-204" }, child.Children.Select(o => o.PartNo));
             Assert.Equal(new[] { "B-202", "B-203" }, child.Children[0].Children.Select(o => o.PartNo));
             Assert.Equal(6, child.Children[0].Children[1].Qty);
@@ -81,7 +71,7 @@ namespace Jalnovik.EDS.ValtaNix.Tests
 
             Assert.Equal("Motor bracket assembly", bom.Desc);
             Assert.False(bom.LimitCheck);
-            Assert.Equal("BracketLength=800, Gussets=2", Values(bom.InternalParameter));
+            Assert.Equal("BracketLength=800, Gussets=2", Program.Pairs(bom.InternalParameter));
             Assert.Equal(new[] { "B-201", "B-202", "B-203", "B-204" }, bom.GetAllChildren().Select(o => o.PartNo));
             Assert.Empty(bom.ErrLog);
         }

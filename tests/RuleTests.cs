@@ -44,7 +44,7 @@ namespace Jalnovik.EDS.ValtaNix.Tests
             var bom = RunOne(folder, "RULES", "R-1", "Length=25", "Pieces=3");
 
             // Without an OutputTable, the outputs are the single cells named right of the InputTable.
-            Assert.Equal(new[] { "Double=50" }, bom.InternalParameter.Select(o => o.Name + "=" + o.Value));
+            Assert.Equal("Double=50", Program.Pairs(bom.InternalParameter));
             Assert.True(bom.LimitCheck);
             Assert.Equal(new[] { "A", "C" }, bom.Children.Select(o => o.PartNo));
             var b = Assert.Single(bom.Children[0].Children);
