@@ -45,8 +45,7 @@ namespace Jalnovik.EDS.ValtaNix
                                 workbook.Close(false);
                                 if (System.IO.File.Exists(pdfPath))
                                 {
-                                    // Success is keyed by the name as passed in, while failures
-                                    // below are keyed by the combined full path.
+                                    // Success and failure are both keyed by the name as passed in.
                                     result[excelFile] = pdfName;
                                     // Skips the null entry so a verified PDF is not overwritten as
                                     // a failure.
@@ -57,20 +56,28 @@ namespace Jalnovik.EDS.ValtaNix
 
                         // Reached for a missing file, a different extension, a null workbook, or
                         // an export that left no PDF.
-                        result[excelFilePath] = null;
+                        result[excelFile] = null;
                     }
                     catch (Exception exp)
                     {
-                        // An exception leaves no entry for that file in the result.
+                        // An exception is a failure too: a null entry for that file.
+                        result[excelFile] = null;
                         EdsLoggers.Error("WorkStationLogger", exp, false);
-                        // Continues the loop with a new Excel instance; the previous instance is
-                        // not quit here.
+                        // Quits the previous instance, which closes the workbook it had open, and
+                        // continues the loop with a new Excel instance.
+                        try
+                        {
+                            excelApp.Quit();
+                        }
+                        catch (Exception)
+                        {
+                        }
                         excelApp = new ApplicationClass();
                         excelApp.Visible = true;
                     }
                 }
 
-                // Only the instance current at the end of the loop is quit.
+                // The instance current at the end of the loop is quit here.
                 excelApp.Quit();
             }
             return result;

@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Jalnovik.EDS.ValtaNix.Example;
 using Xunit;
+
+// One test at a time, as the conversion test counts the Excel processes left running.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Jalnovik.EDS.ValtaNix.Tests
 {
@@ -18,6 +22,26 @@ namespace Jalnovik.EDS.ValtaNix.Tests
         {
             return string.Join(" | ", cad.ModelName, cad.ReferenceConfig, cad.RelevanceModel, cad.EngineeringDrawing, cad.ExpandedDrawing,
                 Program.Pairs(cad.CADPropertyDataList), Program.Pairs(cad.CADDimensionsList), Program.Pairs(cad.CADFeatureDataList), Program.Pairs(cad.CADChildStatusDataList));
+        }
+
+        /// <summary>
+        /// The processes this one started that still run, such as Excel's.
+        /// </summary>
+        private static int RunningChildren()
+        {
+            var self = Process.GetCurrentProcess().Id.ToString();
+            return Directory.GetDirectories("/proc").Select(o =>
+            {
+                try
+                {
+                    var stat = File.ReadAllText(o + "/stat");
+                    return stat.Substring(stat.LastIndexOf(')') + 1).Split(' ');
+                }
+                catch (Exception)
+                {
+                    return new string[0];
+                }
+            }).Count(o => o.Length > 2 && o[1] != "Z" && o[2] == self);
         }
 
         [Fact]
@@ -96,13 +120,17 @@ namespace Jalnovik.EDS.ValtaNix.Tests
         {
             var folder = TestFiles.SampleFolder();
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a workbook");
+            File.WriteAllText(Path.Combine(folder, "BROKEN.xlsx"), "not a workbook");
             var converter = new ExcelConverter();
+            var running = RunningChildren();
 
-            var pdfs = converter.ConvertToPdf(new[] { "DRW-100.xlsx", "DRW-200.xlsx", "notes.txt" }, folder);
+            var pdfs = converter.ConvertToPdf(new[] { "DRW-100.xlsx", "BROKEN.xlsx", "DRW-200.xlsx", "notes.txt" }, folder);
 
             Assert.Equal("DRW-100.pdf", pdfs["DRW-100.xlsx"]);
             Assert.Equal("DRW-200.pdf", pdfs["DRW-200.xlsx"]);
-            Assert.Null(pdfs[Path.Combine(folder, "notes.txt")]);
+            Assert.Null(pdfs["notes.txt"]);
+            Assert.Null(pdfs["BROKEN.xlsx"]);
+            Assert.Equal(running, RunningChildren());
             var text = File.ReadAllText(Path.Combine(folder, "DRW-100.pdf"));
             Assert.StartsWith("%PDF-", text);
             Assert.Contains("(Description   Pump base frame)", text);
