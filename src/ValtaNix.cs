@@ -302,22 +302,25 @@ namespace Jalnovik.EDS.ValtaNix
                 }
 
                 // After a failure a fresh Excel instance is started for the next attempt. The
-                // entry added to the shared list by initBomInfo is removed, so retries never leave
-                // duplicates in boms.
+                // entry added to the shared list by initBomInfo is removed before a retry, so
+                // retries never leave duplicates in boms; after the last attempt it stays.
                 if (!successed)
                 {
                     OnLog("DrawingNo：" + drawingNo + " 运算超时！  " + index, tempbom);
                     application = new ApplicationClass();
                     application.Visible = true;
                     process = GetExcelProcess(application);
-                    boms.Remove(tempbom);
+                    if (running < RETRYTIMES)
+                    {
+                        boms.Remove(tempbom);
+                    }
                     OnLog("DrawingNo：" + drawingNo + " 重启Excel！  " + index, tempbom);
                 }
 
-                // The loop stops after RETRYTIMES (10) attempts whatever the outcome. In that case
-                // the last entry stays with an error recorded and is returned, even though the run
-                // did not succeed.
-                if (running >= RETRYTIMES)
+                // The loop stops after RETRYTIMES (10) failed attempts. In that case the last entry
+                // stays with an error recorded and is returned, even though the run did not
+                // succeed.
+                if (!successed && running >= RETRYTIMES)
                 {
                     OnLog(string.Format("Excel File is Broken! Try to open {0} times!", running), tempbom);
                     tempbom.ErrLog.Add(string.Format("Excel File is Broken! Try to open {0} times!", running));
@@ -480,11 +483,11 @@ namespace Jalnovik.EDS.ValtaNix
                             // Here row is one-based within the table. col is one less, giving the
                             // column to the left of the named cell, which is read as its label. If
                             // the name sits in the first table column, col is zero, outside the
-                            // one-based array.
+                            // one-based array, and the name is processed.
                             var row = name1.Row - inputTempRect.Top + 1;
                             var col = name1.Column - inputTempRect.Left;
 
-                            if (!(array.GetLength(0) < row || array.GetLength(1) < col || Convert.ToString(array[row, col]).ToLower() == name.ToLower()))
+                            if (!(col < 1 || array.GetLength(0) < row || array.GetLength(1) < col || Convert.ToString(array[row, col]).ToLower() == name.ToLower()))
                             {
                                 continue;
                             }

@@ -47,17 +47,19 @@ namespace Jalnovik.EDS.ValtaNix.Tests
         [Fact]
         public void RunComputesEachDrawingAndGoesOnPastOneWithoutWorkbook()
         {
-            var valtaNix = Program.Create(TestFiles.SampleFolder(), Inputs);
+            var folder = TestFiles.SampleFolder();
+            File.WriteAllText(Path.Combine(folder, "BROKEN.xlsx"), "not a workbook");
+            var valtaNix = Program.Create(folder, Inputs);
             var totals = new List<int>();
             var completed = new List<string>();
             valtaNix.TotalFiles += (sender, count) => totals.Add(count);
             valtaNix.CompleteRunFile += (sender, bom, index) => completed.Add(bom.DrawingNo ?? bom.PartNo);
 
-            var boms = valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" }, { Guid.NewGuid(), "NOPE" } });
+            var boms = valtaNix.Run(new Dictionary<Guid, string> { { Guid.NewGuid(), "DRW-100" }, { Guid.NewGuid(), "NOPE" }, { Guid.NewGuid(), "BROKEN" } });
 
-            Assert.Equal(new[] { 2 }, totals);
+            Assert.Equal(new[] { 3 }, totals);
             Assert.Equal(new[] { "DRW-100", "DRW-200" }, completed);
-            Assert.Equal(new[] { "DRW-100", "NOPE" }, boms.Select(o => o.PartNo));
+            Assert.Equal(new[] { "DRW-100", "NOPE", "BROKEN" }, boms.Select(o => o.PartNo));
             var root = boms[0];
             Assert.Equal("Pump base frame", root.Desc);
             Assert.True(root.LimitCheck);
@@ -74,6 +76,7 @@ namespace Jalnovik.EDS.ValtaNix.Tests
             Assert.Equal(6, child.Children[0].Children[1].Qty);
 
             Assert.Contains(boms[1].ErrLog, o => o.Contains("File NOPE not exists"));
+            Assert.Contains("Excel File is Broken! Try to open 10 times!", boms[2].ErrLog);
         }
 
         [Fact]

@@ -24,8 +24,10 @@ namespace Jalnovik.EDS.ValtaNix.Tests
                 TestFiles.Rows(sheet, 1,
                     new object[] { "Length", 10, "", "=Length*2", "" },
                     new object[] { "Pieces", 2, "", 1, 2 });
-                TestFiles.Name(sheet, "InputTable", "A1:B2");
+                TestFiles.Name(sheet, "InputTable", "B1:B2");
                 TestFiles.Name(sheet, "Length", "B1");
+                // A second name of the same cell, in the table's first column.
+                TestFiles.Name(sheet, "Size", "B1");
                 TestFiles.Name(sheet, "Pieces", "B2");
                 TestFiles.Name(sheet, "Double", "D1");
                 TestFiles.Name(sheet, "Pair", "D2:E2");
