@@ -424,12 +424,12 @@ namespace Jalnovik.EDS.ValtaNix
                                      return false;
                                  }
                              })()
-                             select new { Name = o.Name, Temp = o.RefersToRange, Region = (object)o.RefersTo }).ToList();
+                             select new { Name = o.Name, Range = o.RefersToRange, RefersTo = o.RefersTo }).ToList();
                 Excel.Worksheet workSheet = null;
                 var desc = names.FirstOrDefault(o => o.Name.ToLower() == "desc");
                 if (desc != null)
                 {
-                    rootBom.Desc = Convert.ToString(desc.Temp.Value2);
+                    rootBom.Desc = Convert.ToString(desc.Range.Value2);
                     OnLog(string.Format("Desc:{0}", rootBom.Desc), rootBom);
                 }
                 else
@@ -444,7 +444,7 @@ namespace Jalnovik.EDS.ValtaNix
                 //填写 输入变量区域
                 if (inputTable != null)
                 {
-                    var inputTableRange = inputTable.Temp;
+                    var inputTableRange = inputTable.Range;
                     workSheet = inputTableRange.Parent as Excel.Worksheet;
                     workSheet.Activate();
                     var inputTempRect = new System.Drawing.Rectangle(inputTableRange.Column, inputTableRange.Row, inputTableRange.Columns.Count,
@@ -454,12 +454,12 @@ namespace Jalnovik.EDS.ValtaNix
                     // inside the InputTable rectangle. The rectangle's Bottom and Right are
                     // exclusive, hence the minus one. For example, a table at column 2, row 3,
                     // three columns by four rows accepts rows 3 to 6 and columns 2 to 4.
-                    var inputVariablesNames = names.Where(o => workSheet == o.Temp.Parent as Excel.Worksheet
+                    var inputVariablesNames = names.Where(o => workSheet == o.Range.Parent as Excel.Worksheet
                     && o.Name.ToLower() != "inputtable"
-                  && o.Temp.Row >= inputTempRect.Top
-                  && o.Temp.Row <= inputTempRect.Bottom - 1
-                  && o.Temp.Column >= inputTempRect.Left
-                  && o.Temp.Column <= inputTempRect.Right - 1).ToList();
+                  && o.Range.Row >= inputTempRect.Top
+                  && o.Range.Row <= inputTempRect.Bottom - 1
+                  && o.Range.Column >= inputTempRect.Left
+                  && o.Range.Column <= inputTempRect.Right - 1).ToList();
 
                     object[,] array = inputTableRange.Value2 as object[,];
 
@@ -471,8 +471,8 @@ namespace Jalnovik.EDS.ValtaNix
                         {
                             name = name.Substring(name.IndexOf('!') + 1);
                         }
-                        var name1 = item.Temp;
-                        var name2 = Convert.ToString(item.Region);
+                        var name1 = item.Range;
+                        var name2 = Convert.ToString(item.RefersTo);
 
                         // Several names can refer to the same address. A later duplicate is only
                         // processed when the cell to its left within the table matches the name,
@@ -549,13 +549,13 @@ namespace Jalnovik.EDS.ValtaNix
                     {
                         // Each time a different sheet is activated, the workbook is rebuilt again
                         // before values are read from it.
-                        if (workSheet != limitCheckRange.Temp.Parent as Excel.Worksheet)
+                        if (workSheet != limitCheckRange.Range.Parent as Excel.Worksheet)
                         {
-                            workSheet = limitCheckRange.Temp.Parent as Excel.Worksheet;
+                            workSheet = limitCheckRange.Range.Parent as Excel.Worksheet;
                             workSheet.Activate();
                             application.CalculateFullRebuild();
                         }
-                        limitCheck = Convert.ToString(limitCheckRange.Temp.Value2).Trim().ToUpper() == "TRUE";
+                        limitCheck = Convert.ToString(limitCheckRange.Range.Value2).Trim().ToUpper() == "TRUE";
                     }
                     else
                     {
@@ -572,7 +572,7 @@ namespace Jalnovik.EDS.ValtaNix
                     outputVariablesNames.Clear();
                     if (outputTable != null)
                     {
-                        var outputTableRange = outputTable.Temp;
+                        var outputTableRange = outputTable.Range;
 
                         if (workSheet != outputTableRange.Parent as Excel.Worksheet)
                         {
@@ -585,19 +585,19 @@ namespace Jalnovik.EDS.ValtaNix
                         var outputTempRect = new System.Drawing.Rectangle(outputTableRange.Column, outputTableRange.Row,
                                                            outputTableRange.Columns.Count,
                                                            outputTableRange.Rows.Count);
-                        outputVariablesNames = names.Where(o => workSheet == o.Temp.Parent as Excel.Worksheet
+                        outputVariablesNames = names.Where(o => workSheet == o.Range.Parent as Excel.Worksheet
                         && o.Name.ToLower() != "outputtable"
-                                                && o.Temp.Row >= outputTempRect.Top
-                                                && o.Temp.Row <= outputTempRect.Bottom - 1
-                                                && o.Temp.Column >= outputTempRect.Left
-                                                && o.Temp.Column <= outputTempRect.Right - 1).ToList();
+                                                && o.Range.Row >= outputTempRect.Top
+                                                && o.Range.Row <= outputTempRect.Bottom - 1
+                                                && o.Range.Column >= outputTempRect.Left
+                                                && o.Range.Column <= outputTempRect.Right - 1).ToList();
                     }
                     else
                     {
-                        outputVariablesNames = names.Where(o => (workSheet == o.Temp.Parent as Excel.Worksheet)
-                                                && o.Temp.Row >= inputTempRect.Top
-                                                && o.Temp.Row <= inputTempRect.Bottom - 1
-                                                && o.Temp.Column > inputTempRect.Right - 1).ToList();
+                        outputVariablesNames = names.Where(o => (workSheet == o.Range.Parent as Excel.Worksheet)
+                                                && o.Range.Row >= inputTempRect.Top
+                                                && o.Range.Row <= inputTempRect.Bottom - 1
+                                                && o.Range.Column > inputTempRect.Right - 1).ToList();
                     }
 
                     foreach (var o in outputVariablesNames)
@@ -607,7 +607,7 @@ namespace Jalnovik.EDS.ValtaNix
                         {
                             name = name.Substring(name.IndexOf('!') + 1);
                         }
-                        var value2 = o.Temp.Value2;
+                        var value2 = o.Range.Value2;
                         // Multi-cell names return a two-dimensional array and are left out. Only
                         // single values become output parameters.
                         if (!(value2 is object[,]))
@@ -639,7 +639,7 @@ namespace Jalnovik.EDS.ValtaNix
                 var bomStart = names.FirstOrDefault(o => o.Name.ToLower() == "bomstart");
                 if (bomStart != null)
                 {
-                    var bomStartRange = bomStart.Temp;
+                    var bomStartRange = bomStart.Range;
 
                     if (workSheet != bomStartRange.Parent as Excel.Worksheet)
                     {
@@ -672,7 +672,7 @@ namespace Jalnovik.EDS.ValtaNix
                     }
 
                     //读取cadconfig区域
-                    var worksheet = bomStart.Temp.Parent as Excel.Worksheet;
+                    var worksheet = bomStart.Range.Parent as Excel.Worksheet;
                     var cadtitleRangeDic = new Dictionary<int, string>();
                     // CAD column headers are looked for in up to 101 cells right of the BOM
                     // header. Only headers listed in the CAD config are kept. Their key is the
@@ -1074,7 +1074,7 @@ namespace Jalnovik.EDS.ValtaNix
                     var title = names.FirstOrDefault(o => cadConfig.TitleRange.Any(t => t.ToLower() == o.Name.ToLower()));
                     if (title != null)
                     {
-                        var titleRange = title.Temp.Rows[1] as Excel.Range;
+                        var titleRange = title.Range.Rows[1] as Excel.Range;
                         if (workSheet != titleRange.Parent as Excel.Worksheet)
                         {
                             workSheet = titleRange.Parent as Excel.Worksheet;
@@ -1121,41 +1121,41 @@ namespace Jalnovik.EDS.ValtaNix
                             }
 
                             var propertyRange = names.FirstOrDefault(o => cadConfig.PropertyRange.Any(t => t.ToLower() == o.Name.ToLower()));
-                            if (propertyRange != null && workSheet != propertyRange.Temp.Parent as Excel.Worksheet)
+                            if (propertyRange != null && workSheet != propertyRange.Range.Parent as Excel.Worksheet)
                             {
-                                workSheet = propertyRange.Temp.Parent as Excel.Worksheet;
+                                workSheet = propertyRange.Range.Parent as Excel.Worksheet;
                                 workSheet.Activate();
                                 //刷新
                                 application.CalculateFullRebuild();
                             }
                             // Each CAD range is read as alternating name and value rows, using
                             // GetCADCommandDic.
-                            cadCommands.CADPropertyDataList = GetCADCommandDic((propertyRange != null ? propertyRange.Temp : null));
+                            cadCommands.CADPropertyDataList = GetCADCommandDic(propertyRange != null ? propertyRange.Range : null);
 
                             var dimensionRange = names.FirstOrDefault(o => cadConfig.DimensionRange.Any(t => t.ToLower() == o.Name.ToLower()));
-                            if (dimensionRange != null && workSheet != dimensionRange.Temp.Parent as Excel.Worksheet)
+                            if (dimensionRange != null && workSheet != dimensionRange.Range.Parent as Excel.Worksheet)
                             {
-                                workSheet = dimensionRange.Temp.Parent as Excel.Worksheet;
+                                workSheet = dimensionRange.Range.Parent as Excel.Worksheet;
                                 workSheet.Activate();
                                 //刷新
                                 application.CalculateFullRebuild();
                             }
 
-                            cadCommands.CADDimensionsList = GetCADCommandDic((dimensionRange != null ? dimensionRange.Temp : null));
+                            cadCommands.CADDimensionsList = GetCADCommandDic(dimensionRange != null ? dimensionRange.Range : null);
                             var featureRange = names.FirstOrDefault(o => cadConfig.FeatureRange.Any(t => t.ToLower() == o.Name.ToLower()));
-                            if (featureRange != null && workSheet != featureRange.Temp.Parent as Excel.Worksheet)
+                            if (featureRange != null && workSheet != featureRange.Range.Parent as Excel.Worksheet)
                             {
-                                workSheet = featureRange.Temp.Parent as Excel.Worksheet;
+                                workSheet = featureRange.Range.Parent as Excel.Worksheet;
                                 workSheet.Activate();
                                 //刷新
                                 application.CalculateFullRebuild();
                             }
 
-                            cadCommands.CADFeatureDataList = GetCADCommandDic((featureRange != null ? featureRange.Temp : null));
+                            cadCommands.CADFeatureDataList = GetCADCommandDic(featureRange != null ? featureRange.Range : null);
                             var childStatusRange = names.FirstOrDefault(o => cadConfig.ChildStatusRange.Any(t => t.ToLower() == o.Name.ToLower()));
-                            if (childStatusRange != null && workSheet != childStatusRange.Temp.Parent as Excel.Worksheet)
+                            if (childStatusRange != null && workSheet != childStatusRange.Range.Parent as Excel.Worksheet)
                             {
-                                workSheet = childStatusRange.Temp.Parent as Excel.Worksheet;
+                                workSheet = childStatusRange.Range.Parent as Excel.Worksheet;
                                 workSheet.Activate();
                                 //刷新
                                 application.CalculateFullRebuild();
@@ -1163,7 +1163,7 @@ namespace Jalnovik.EDS.ValtaNix
                             // This assignment replaces the list that the per-child loop above may
                             // have filled. Positions are then added again from direct children of
                             // the root.
-                            cadCommands.CADChildStatusDataList = GetCADCommandDic((childStatusRange != null ? childStatusRange.Temp : null));
+                            cadCommands.CADChildStatusDataList = GetCADCommandDic(childStatusRange != null ? childStatusRange.Range : null);
 
                             foreach (var bom in rootBom.Children)
                             {
