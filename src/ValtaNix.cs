@@ -463,7 +463,7 @@ namespace Jalnovik.EDS.ValtaNix
 
                     object[,] array = inputTableRange.Value2 as object[,];
 
-                    List<string> distincList = new List<string>();
+                    List<string> seenAddresses = new List<string>();
                     foreach (var item in inputVariablesNames)
                     {
                         var name = item.Name;
@@ -471,21 +471,21 @@ namespace Jalnovik.EDS.ValtaNix
                         {
                             name = name.Substring(name.IndexOf('!') + 1);
                         }
-                        var name1 = item.Range;
-                        var name2 = Convert.ToString(item.RefersTo);
+                        var cell = item.Range;
+                        var address = Convert.ToString(item.RefersTo);
 
                         // Several names can refer to the same address. A later duplicate is only
                         // processed when the cell to its left within the table matches the name,
                         // or when that position falls outside the value array. Otherwise it is
                         // skipped, so only the name matching the label is filled.
-                        if (distincList.Contains(name2))
+                        if (seenAddresses.Contains(address))
                         {
                             // Here row is one-based within the table. col is one less, giving the
                             // column to the left of the named cell, which is read as its label. If
                             // the name sits in the first table column, col is zero, outside the
                             // one-based array, and the name is processed.
-                            var row = name1.Row - inputTempRect.Top + 1;
-                            var col = name1.Column - inputTempRect.Left;
+                            var row = cell.Row - inputTempRect.Top + 1;
+                            var col = cell.Column - inputTempRect.Left;
 
                             if (!(col < 1 || array.GetLength(0) < row || array.GetLength(1) < col || Convert.ToString(array[row, col]).ToLower() == name.ToLower()))
                             {
@@ -494,7 +494,7 @@ namespace Jalnovik.EDS.ValtaNix
                         }
                         else
                         {
-                            distincList.Add(name2);
+                            seenAddresses.Add(address);
                         }
                         // Matching of parameter keys against cell names is case-insensitive. Names
                         // qualified with a sheet ("Sheet!Name") are matched on the part after "!".
@@ -505,7 +505,7 @@ namespace Jalnovik.EDS.ValtaNix
                                 // Cell validation is removed first so that writing a value outside
                                 // the dropdown list is not rejected. A failure here is ignored on
                                 // purpose.
-                                name1.Validation.Delete();
+                                cell.Validation.Delete();
                             }
                             catch (Exception)
                             {
@@ -514,11 +514,11 @@ namespace Jalnovik.EDS.ValtaNix
 
                             try
                             {
-                                name1.Value2 = InputParameter.FirstOrDefault(o => o.Key.ToLower() == name.ToLower()).Value;
+                                cell.Value2 = InputParameter.FirstOrDefault(o => o.Key.ToLower() == name.ToLower()).Value;
                             }
                             catch (Exception)
                             {
-                                OnLog(name + "=" + InputParameter.FirstOrDefault(o => o.Key.ToLower() == name.ToLower()).Value + "  赋值失败！", (rootBom), true);
+                                OnLog(name + "=" + InputParameter.FirstOrDefault(o => o.Key.ToLower() == name.ToLower()).Value + "  赋值失败！", rootBom, true);
                             }
                             inputParameter.Add(new CustomKeyValue
                             {
@@ -531,7 +531,7 @@ namespace Jalnovik.EDS.ValtaNix
                             inputParameter.Add(new CustomKeyValue
                             {
                                 Name = name,
-                                Value = Convert.ToString(name1.Value2)
+                                Value = Convert.ToString(cell.Value2)
                             });
                         }
                     }
