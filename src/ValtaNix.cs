@@ -672,20 +672,20 @@ namespace Jalnovik.EDS.ValtaNix
                     }
 
                     //读取cadconfig区域
-                    var worksheet = bomStart.Range.Parent as Excel.Worksheet;
+                    var bomSheet = bomStart.Range.Parent as Excel.Worksheet;
                     var cadtitleRangeDic = new Dictionary<int, string>();
                     // CAD column headers are looked for in up to 101 cells right of the BOM
                     // header. Only headers listed in the CAD config are kept. Their key is the
                     // offset plus the BOM width, so they share numbering with the BOM columns.
-                    var cadStart = worksheet.Cells[row, maxCol] as Excel.Range;
-                    var cadend = worksheet.Cells[row, maxCol + 100] as Excel.Range;
-                    var array2 = worksheet.get_Range(cadStart, cadend).Value2 as object[,];
+                    var cadStart = bomSheet.Cells[row, maxCol] as Excel.Range;
+                    var cadEnd = bomSheet.Cells[row, maxCol + 100] as Excel.Range;
+                    var cadTitleValues = bomSheet.get_Range(cadStart, cadEnd).Value2 as object[,];
 
-                    if (array2 != null)
+                    if (cadTitleValues != null)
                     {
-                        for (int i = 1; i <= array2.GetLength(1); i++)
+                        for (int i = 1; i <= cadTitleValues.GetLength(1); i++)
                         {
-                            var cadtitle = Convert.ToString(array2[1, i]);
+                            var cadtitle = Convert.ToString(cadTitleValues[1, i]);
                             if (cadtitle != string.Empty)
                             {
                                 if (cadConfig.ModelName.Any(o => o.ToLower() == cadtitle.ToLower())
@@ -711,18 +711,18 @@ namespace Jalnovik.EDS.ValtaNix
                     // right of the BOM header is stored as property "X" when it has no title of
                     // its own.
                     width++;
-                    if (worksheet != null)
+                    if (bomSheet != null)
                     {
                         //标识是否达到最后一行
                         bool reachEnd = false;
 
                         do
                         {
-                            var start = worksheet.Cells[row + 1, levCol] as Excel.Range;
+                            var start = bomSheet.Cells[row + 1, levCol] as Excel.Range;
                             //最后列
-                            var end = worksheet.Cells[recordRow, cadtitleRangeDic.Any() ? cadtitleRangeDic.Max(o => o.Key) + maxCol : maxCol] as Excel.Range;
+                            var end = bomSheet.Cells[recordRow, cadtitleRangeDic.Any() ? cadtitleRangeDic.Max(o => o.Key) + maxCol : maxCol] as Excel.Range;
 
-                            object[,] bomInfoValues = worksheet.get_Range(start, end).Value2 as object[,];
+                            object[,] bomInfoValues = bomSheet.get_Range(start, end).Value2 as object[,];
 
                             if (bomInfoValues != null)
                             {
@@ -807,13 +807,13 @@ namespace Jalnovik.EDS.ValtaNix
                             {
                                 var nextrow = 0;
 
-                                var lastPartInfo = partInfos.FirstOrDefault(p => p.Row > partInfo.Row
+                                var nextPartInfo = partInfos.FirstOrDefault(p => p.Row > partInfo.Row
                                     && p.PartProps.Any(o => PartNoColumnTitles.Any(c => o.Key.ToUpper().StartsWith(c)))
                                     && !string.IsNullOrEmpty(p.PartProps.FirstOrDefault(o => PartNoColumnTitles.Any(c => o.Key.ToUpper().StartsWith(c))).Value));
                                 {
-                                    if (lastPartInfo != null)
+                                    if (nextPartInfo != null)
                                     {
-                                        nextrow = lastPartInfo.Row - 1;
+                                        nextrow = nextPartInfo.Row - 1;
                                     }
                                     else
                                     {
@@ -821,14 +821,14 @@ namespace Jalnovik.EDS.ValtaNix
                                     }
                                 }
 
-                                var start = worksheet.Cells[partInfo.Row + 1, minCol] as Excel.Range;
+                                var start = bomSheet.Cells[partInfo.Row + 1, minCol] as Excel.Range;
                                 //最后列
-                                var end = worksheet.Cells[nextrow, minCol + 100] as Excel.Range;
+                                var end = bomSheet.Cells[nextrow, minCol + 100] as Excel.Range;
 
-                                object[,] bomInfoValues = worksheet.get_Range(start, end).Value2 as object[,];
+                                object[,] bomInfoValues = bomSheet.get_Range(start, end).Value2 as object[,];
                                 List<KeyValuePair<string, string>> commandList = new List<KeyValuePair<string, string>>();
 
-                                IDictionary<int, string> dic1 = new Dictionary<int, string>();
+                                IDictionary<int, string> paramNames = new Dictionary<int, string>();
                                 int lastrow = -1;
                                 if (bomInfoValues != null)
                                 {
@@ -849,13 +849,13 @@ namespace Jalnovik.EDS.ValtaNix
                                             // name above them are ignored.
                                             if ((i1 - lastrow + 1) % 2 == 1)
                                             {
-                                                dic1 = new Dictionary<int, string>();
+                                                paramNames = new Dictionary<int, string>();
                                                 for (int j = 2; j < bomInfoValues.GetLength(1); j++)
                                                 {
-                                                    var title1 = Convert.ToString(bomInfoValues[i1, j]);
-                                                    if (!string.IsNullOrEmpty(title1))
+                                                    var paramName = Convert.ToString(bomInfoValues[i1, j]);
+                                                    if (!string.IsNullOrEmpty(paramName))
                                                     {
-                                                        dic1[j] = title1;
+                                                        paramNames[j] = paramName;
                                                     }
                                                 }
                                             }
@@ -864,9 +864,9 @@ namespace Jalnovik.EDS.ValtaNix
                                                 for (int j = 2; j < bomInfoValues.GetLength(1); j++)
                                                 {
                                                     var value = Convert.ToString(bomInfoValues[i1, j]);
-                                                    if (dic1.ContainsKey(j) && !string.IsNullOrEmpty(value))
+                                                    if (paramNames.ContainsKey(j) && !string.IsNullOrEmpty(value))
                                                     {
-                                                        commandList.Add(new KeyValuePair<string, string>(dic1[j], value));
+                                                        commandList.Add(new KeyValuePair<string, string>(paramNames[j], value));
                                                     }
                                                 }
                                             }
@@ -940,7 +940,7 @@ namespace Jalnovik.EDS.ValtaNix
                         // Rows without a part number are not added to the tree.
                         if (!string.IsNullOrEmpty(bom.PartNo))
                         {
-                            BomInfo temp = null;
+                            BomInfo parent = null;
                             // Parent rule: a row whose Lev was seen before becomes a sibling of
                             // that earlier entry, under the same parent, or under the root if that
                             // entry had none. A new Lev nests under the previous part. For
@@ -951,30 +951,30 @@ namespace Jalnovik.EDS.ValtaNix
                                 var father = levDic[bom.Lev].Parent;
                                 if (father == null)
                                 {
-                                    temp = rootBom;
+                                    parent = rootBom;
                                 }
                                 else
                                 {
                                     var preLev = father.Lev;
                                     if (levDic.ContainsKey(preLev))
                                     {
-                                        temp = levDic[preLev];
+                                        parent = levDic[preLev];
                                     }
                                     else
                                     {
-                                        temp = rootBom;
+                                        parent = rootBom;
                                     }
                                 }
                             }
                             else
                             {
-                                temp = pre;
+                                parent = pre;
                             }
 
-                            if (temp != null)
+                            if (parent != null)
                             {
-                                temp.Children.Add(bom);
-                                bom.Parent = temp;
+                                parent.Children.Add(bom);
+                                bom.Parent = parent;
                             }
 
                             levDic[bom.Lev] = bom;
@@ -984,7 +984,7 @@ namespace Jalnovik.EDS.ValtaNix
                             // the parent's first CAD command set with this child's sheet row.
                             if (bom.props.Any(o => cadConfig.ColModelPosition.Any(c => c.ToLower() == o.Key.ToLower())))
                             {
-                                var commands = temp.CadCommandsList.FirstOrDefault();
+                                var commands = parent.CadCommandsList.FirstOrDefault();
                                 if (commands != null)
                                 {
                                     var pos = bom.props.FirstOrDefault(o => cadConfig.ColModelPosition.Any(c => c.ToLower() == o.Key.ToLower())).Value;
