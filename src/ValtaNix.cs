@@ -1262,7 +1262,7 @@ namespace Jalnovik.EDS.ValtaNix
         }
 
         /// <summary>
-        /// 转换unity错误值到错误信息
+        /// 转换Excel错误值到错误信息
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
@@ -1329,11 +1329,11 @@ namespace Jalnovik.EDS.ValtaNix
                 {
                     for (int j = 1; j <= cols; j++)
                     {
-                        var row = Convert.ToString((propertyRange.Cells[i, j] as Excel.Range).Value2);
-                        if (!string.IsNullOrEmpty(row))
+                        var name = Convert.ToString((propertyRange.Cells[i, j] as Excel.Range).Value2);
+                        if (!string.IsNullOrEmpty(name))
                         {
                             var value = (propertyRange.Cells[(i + 1), j] as Excel.Range).Value2;
-                            dic.Add(new KeyValuePair<string, object>(row, value));
+                            dic.Add(new KeyValuePair<string, object>(name, value));
                         }
                     }
                 }
@@ -1380,11 +1380,11 @@ namespace Jalnovik.EDS.ValtaNix
             }
         }
 
-        protected virtual void OnTotalFiles(int arg2)
+        protected virtual void OnTotalFiles(int count)
         {
             if (TotalFiles != null)
             {
-                TotalFiles(this, arg2);
+                TotalFiles(this, count);
             }
         }
 
